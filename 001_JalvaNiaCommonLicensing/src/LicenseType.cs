@@ -1,0 +1,10 @@
+namespace JalvaNia.Common.Licensing
+{
+    public enum LicenseType
+    {
+        Perpetual,
+        NotForResale,
+        Trial,
+        Subscription
+    }
+}
