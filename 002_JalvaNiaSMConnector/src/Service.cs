@@ -39,7 +39,7 @@ namespace JalvaNia.SMConnector
         /// Static so LicenseHelper and the unhandled-exception handler can log before and after a
         /// Service instance exists.
         /// </summary>
-        public static Log Log = new Log(@"JalvaNia.SMConnector.log", Resources.Resources.ApplicationRegisteryKey, Resources.Resources.EventLogName, Resources.Resources.Events, 1000, Log.FileDebug.FileDebug2, InstrumentationKey);
+        public static Log Log = new Log(@"JalvaNia.SMConnector.log", Resources.Resources.ApplicationRegisteryKey, Resources.Resources.EventLogName, Resources.Resources.Events, 1000, Log.FileDebug.HIGH, InstrumentationKey);
         private const int DefaultPollingInterval = 300;
         private PerformanceCollectorModule performanceCollector;
         private ApplicationConfiguration configuration;
@@ -62,6 +62,7 @@ namespace JalvaNia.SMConnector
             if (disposing)
             {
                 performanceCollector?.Dispose();
+                heartbeat?.Dispose();
                 links?.ForEach(item => item.Dispose());
                 configurationWatcher?.Dispose();
             }
@@ -120,6 +121,7 @@ namespace JalvaNia.SMConnector
 
         protected override void OnStart(string[] args)
         {
+            heartbeat = new Heartbeat();
             // The LicenseHelper constructor already validates once and may call Stop before this
             // check runs.
             licenseHelper = new LicenseHelper(Path.GetDirectoryName(

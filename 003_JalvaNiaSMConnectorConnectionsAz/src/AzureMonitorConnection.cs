@@ -41,7 +41,7 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor
 			lock (record)
 			{
 				//Perform change of state
-				record.State = TransferState.Handled;
+				record.State = TransferState.Done;
 				Link.NotifyObservers(record);
 			}
 		}

@@ -232,14 +232,14 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor
 				//Azure Sev0,Sev1 == Sev0
 				case "Sev0":
 				case "Sev1":
-					return Severity.Sev0;
+					return Severity.CRITICAL;
 				//Azure Sev2,Sev3 == Sev1
 				case "Sev2":
 				case "Sev3":
-					return Severity.Sev1;
+					return Severity.WARNING;
 				//Azure Sev4 == Sev2
 				default:
-					return Severity.Sev2;
+					return Severity.INFORMATIONAL;
 			}
 		}
 

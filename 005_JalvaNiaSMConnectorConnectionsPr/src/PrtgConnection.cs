@@ -22,7 +22,7 @@ namespace JalvaNia.SMConnector.Connections.Prtg {
 			}
 
 			lock (record) {
-				record.State = TransferState.AcknowledgedByTarget;
+				record.State = TransferState.Done;
 				Link.NotifyObservers(record);
 			}
 		}
@@ -46,7 +46,7 @@ namespace JalvaNia.SMConnector.Connections.Prtg {
 				log.LogEvent("CONN_MAPPING_DOES_NOT_EXIST", null, id, possibleMappings);
 
 				lock (record) {
-					record.State = TransferState.NotAcknowledged;
+					record.State = TransferState.Canceled;
 					Link.NotifyObservers(record);
 				}
 
@@ -63,7 +63,7 @@ namespace JalvaNia.SMConnector.Connections.Prtg {
 			if (prtgAcknowledgement.Acknowledge == null ||
 				prtgAcknowledgement.Acknowledge.Equals(string.Empty)) {
 				lock (record) {
-					record.State = TransferState.Handled;
+					record.State = TransferState.HandlingAck;
 					Link.NotifyObservers(record);
 				}
 
@@ -80,7 +80,7 @@ namespace JalvaNia.SMConnector.Connections.Prtg {
 				//Something went wrong while sending the command
 
 				lock (record) {
-					record.State = TransferState.NotAcknowledged;
+					record.State = TransferState.Canceled;
 					Link.NotifyObservers(record);
 				}
 
@@ -89,7 +89,7 @@ namespace JalvaNia.SMConnector.Connections.Prtg {
 
 			//Set state to handled
 			lock (record) {
-				record.State = TransferState.Handled;
+				record.State = TransferState.HandlingAck;
 				Link.NotifyObservers(record);
 			}
 		}

@@ -52,18 +52,18 @@ namespace JalvaNia.SMConnector.Connections.Prtg {
 			var result = apiHandler.Execute(new GetAlarmResultsCall(sensorId.ToString())) as PrtgAPIResult;
 			
 			//Parse priority to a by SMConnector core usable severity level
-			var severity = Severity.Information;
+			var severity = Severity.INFORMATIONAL;
 			switch (result.Priority) {
 				case 1:
 				case 2:
-					severity = Severity.Information;
+					severity = Severity.INFORMATIONAL;
 					break;
 				case 3:
 				case 4:
-					severity = Severity.Warning;
+					severity = Severity.WARNING;
 					break;
 				default:
-					severity = Severity.Alert;
+					severity = Severity.CRITICAL;
 					break;
 			}
 

@@ -41,7 +41,7 @@ namespace JalvaNia.SMConnector.Connections.Scom
                 {
                     return GetSeverity(OriginalMonitoringAlert.Severity, OriginalMonitoringAlert.MonitoringObjectHealthState);
                 }
-                return Severity.Information;
+                return Severity.INFORMATIONAL;
             }
         }
 
@@ -289,18 +289,18 @@ namespace JalvaNia.SMConnector.Connections.Scom
         {
             switch (monitoringAlertSeverity)
             {
-                case ManagementPackAlertSeverity.Error: return Severity.Critical;
-                case ManagementPackAlertSeverity.Information: return Severity.Information;
-                case ManagementPackAlertSeverity.Warning: return Severity.Warning;
+                case ManagementPackAlertSeverity.Error: return Severity.CRITICAL;
+                case ManagementPackAlertSeverity.Information: return Severity.INFORMATIONAL;
+                case ManagementPackAlertSeverity.Warning: return Severity.WARNING;
                 case ManagementPackAlertSeverity.MatchMonitorHealth:
                     switch (monitoringAlertHealthState)
                     {
-                        case HealthState.Error: return Severity.Critical;
-                        case HealthState.Warning: return Severity.Warning;
-                        case HealthState.Success: return Severity.Information;
-                        default: return Severity.Critical;
+                        case HealthState.Error: return Severity.CRITICAL;
+                        case HealthState.Warning: return Severity.WARNING;
+                        case HealthState.Success: return Severity.INFORMATIONAL;
+                        default: return Severity.CRITICAL;
                     }
-                default: return Severity.Critical;
+                default: return Severity.CRITICAL;
             }
         }
     }

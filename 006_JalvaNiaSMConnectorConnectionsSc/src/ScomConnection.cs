@@ -118,7 +118,7 @@ namespace JalvaNia.SMConnector.Connections.Scom
                 log.LogEvent("CONN_SCOM_ALERT_UPDATE_FAILURE", null, record.Alert.AlertId, record.Alert.TicketId,
                     record.Id);
                 log.LogEvent("RECORD_PROCESSING_EXCEPTION", result.Exception?.InnerException, id, record.Id);
-                record.State = TransferState.Error;
+                record.State = TransferState.Canceled;
                 Link.NotifyObservers(record);
             }, TaskContinuationOptions.OnlyOnFaulted);
 
@@ -178,7 +178,7 @@ namespace JalvaNia.SMConnector.Connections.Scom
                     log.LogEvent("CONN_MAPPING_DOES_NOT_EXIST", null, id, mappingsString);
                     lock (record)
                     {
-                        record.State = TransferState.Error;
+                        record.State = TransferState.Canceled;
                         Link.NotifyObservers(record);
                     }
                 }
@@ -195,7 +195,7 @@ namespace JalvaNia.SMConnector.Connections.Scom
 
                     lock (record)
                     {
-                        record.State = TransferState.Acknowledging;
+                        record.State = TransferState.HandlingAck;
                         // Spins until the removal succeeds; the id was added above, so removal is
                         // expected to succeed once no other thread holds it.
                         while (!handling.TryRemove(alert.AlertId, out _)) { }
@@ -207,7 +207,7 @@ namespace JalvaNia.SMConnector.Connections.Scom
             {
                 // Any exception in the task above sends the record to Error. Its alert id stays in
                 // the handling set because removal happens only on success.
-                record.State = TransferState.Error;
+                record.State = TransferState.Canceled;
                 Link.NotifyObservers(record);
                 if (result.Exception?.InnerException is ConnectionAuthenticationException)
                 {

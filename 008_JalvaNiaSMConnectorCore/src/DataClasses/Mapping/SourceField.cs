@@ -259,7 +259,7 @@ namespace JalvaNia.SMConnector.Core.DataClasses.Mapping
         /// <returns>True when the SourceField is valid, false otherwise.</returns>
         public bool IsValid()
         {
-            if (this.name == null || this.Value == null || this.type == FieldType.none)
+            if (this.name == null || this.Value == null || this.type == FieldType.None)
             {
                 LogWrapper.Instance.Log.LogDebugMessage(
                     $"Source field '{name}' is invalid. Name attribute, type attribute and value must be filled");

@@ -134,7 +134,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
             }
 
 
-            record.State = TransferState.HANDLING;
+            record.State = TransferState.Handling;
 
             log.LogDebugMessage($"{record.Id} - record added to the handling list");
 
@@ -160,7 +160,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
                     // not interleave.
                     lock (record)
                     {
-                        record.State = TransferState.FAILED;
+                        record.State = TransferState.Canceled;
                         Link.NotifyObservers(record);
                     }
 
@@ -187,7 +187,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
 
                 lock (record)
                 {
-                    record.State = TransferState.FAILED;
+                    record.State = TransferState.Canceled;
                     Link.NotifyObservers(record);
                 }
 
@@ -211,7 +211,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
 
                 lock (record)
                 {
-                    record.State = TransferState.FAILED;
+                    record.State = TransferState.Canceled;
                     Link.NotifyObservers(record);
                 }
 
@@ -247,7 +247,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
                     // Remove the record from the list now, the Records moves to the backend successfully.
                     while (!handling.TryRemove(record.Alert.AlertId, out _)) ;
 
-                    record.State = TransferState.HANDLED;
+                    record.State = TransferState.HandlingAck;
 
                     log.LogDebugMessage($"{record.Id} - record removed from the handling list");
 
@@ -291,7 +291,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
 
             // Only records this connection created are acknowledged; foreign ones were returned
             // above.
-            record.State = TransferState.HANDLINGACK;
+            record.State = TransferState.Done;
             
             Link.NotifyObservers(record);
         }

@@ -14,7 +14,6 @@ using JalvaNia.Common.Logging;
 using JalvaNia.SMConnector.Connections.TopDesk.Exceptions;
 using JalvaNia.SMConnector.Connections.TopDesk.TOPdesk.Serialization;
 using JalvaNia.SMConnector.Core;
-using JalvaNia.SMConnector.Core.Classes;
 using JalvaNia.SMConnector.Core.DataClasses;
 using JalvaNia.SMConnector.Core.Exceptions;
 
