@@ -8,6 +8,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Threading;
+using System.Xml;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.ApplicationInsights.Extensibility.PerfCounterCollector;
 using Microsoft.Win32;
@@ -424,6 +425,25 @@ namespace JalvaNia.SMConnector
             // change.
             configuration.SectionInformation.ForceSave = true;
             configurationBase.Save(ConfigurationSaveMode.Modified);
+
+            // Mono's Configuration.Save writes no change made inside the collection elements, so
+            // the moved passwords are written to their connection elements in the file as well.
+            var document = new XmlDocument();
+            document.Load(configurationBase.FilePath);
+            foreach (LinkConfiguration linkElement in configuration.Configuration)
+            {
+                foreach (ConnectionConfiguration connectionElement in linkElement)
+                {
+                    var securePassword = (string)connectionElement.ElementInformation.Properties[@"securePassword"].Value;
+                    if (!string.IsNullOrEmpty(securePassword) && document.SelectSingleNode(
+                            $"/configuration/applicationConfiguration/connectorConfiguration/link[@id='{linkElement.Id}']/connection[@id='{connectionElement.Id}']") is XmlElement element)
+                    {
+                        element.SetAttribute(@"password", connectionElement.Password);
+                        element.SetAttribute(@"securePassword", securePassword);
+                    }
+                }
+            }
+            document.Save(configurationBase.FilePath);
 
             Log.LogEvent("CONFIG_SAVE");
         }
