@@ -72,7 +72,7 @@ namespace Stubs.Servers
                     lock (Sync)
                     {
                         response = Handle(context.Request.HttpMethod, Uri.UnescapeDataString(url.AbsolutePath).TrimStart('/'),
-                            HttpUtility.ParseQueryString(url.Query), context.Request.Headers["Authorization"], body);
+                            HttpUtility.ParseQueryString(url.Query.TrimStart('?')), context.Request.Headers["Authorization"], body);
                     }
                 }
                 catch (Exception e)

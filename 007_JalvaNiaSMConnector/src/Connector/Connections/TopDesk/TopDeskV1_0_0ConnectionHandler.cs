@@ -229,7 +229,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
             {
                 var body =
                     $"modification_date_start={modificationDateStart}&start={currentPosition}&page_size={pageSize}";
-                var messageTask = SendMessageToTopdesk(path, Method.Get, body);
+                var messageTask = SendMessageToTopdesk(path, Method.Get, body, null);
                 var statusCodeTuple = await messageTask;
                 if (messageTask.IsCanceled)
                 {
@@ -277,7 +277,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
             // is returned.
             var body = $"external_number={externalNumber}&closed=false&page_size=1&order_by=creation_date+DESC";
             log.LogDebugMessage($"Using parameters \"{body}\" to fetch incident with external number \"{externalNumber}\" from topdesk.");
-            var messageTask = SendMessageToTopdesk(path, Method.Get, body);
+            var messageTask = SendMessageToTopdesk(path, Method.Get, body, null);
             var result = await messageTask;
             if (messageTask.IsCanceled)
             {
