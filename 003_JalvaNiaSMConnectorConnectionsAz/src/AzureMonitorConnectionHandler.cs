@@ -40,11 +40,12 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor
 			this.apiHandler = apiHandler;
 			this.dateTimeProvider = dateTimeProvider;
 			this.subscriptions = subscriptions;
-			//Update LastModifiedAlertDateTime and LastPoll of all subscriptions to the current time. LMAD wont be updated afterwards and due to this irregularities in the database should be prevented
+			//Update LastModifiedAlertDateTime and LastPoll of all subscriptions to the current time, so alerts from before the start are not sent
 			foreach (var subscription in this.subscriptions)
 			{
 				// Both timestamps start at construction time, so the first poll only covers alerts
-				// after startup and LastModifiedAlertDateTime stays at this value from then on.
+				// after startup; each poll then moves LastModifiedAlertDateTime to the newest
+				// modification it saw.
 				subscription.LastModifiedAlertDateTime = dateTimeProvider.Now;
 				subscription.LastPoll = dateTimeProvider.Now;
 			}
@@ -314,10 +315,12 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor
 
 			//True if need to keep on polling for alerts, False if all alerts after lastPoll have been observed
 			bool keepPolling = false;
+			Alert newestAlert = null;
 			// Stops when tokens run out or a page reached an already seen modification time.
 			do
 			{
 				updatedAlerts.CToken = PerformCall(updatedAlerts, azureSubscription.Guid, out var receivedAlerts);
+				newestAlert = newestAlert ?? receivedAlerts.FirstOrDefault();
 
 				keepPolling = AllUpdatedAlertsAfterLastPoll(receivedAlerts, newAlerts, azureSubscription.Guid, out var updatedAlertsAfterLastPoll);
 				//Add all filtered alerts to list of filtered alerts for this poll
@@ -325,6 +328,13 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor
 			}
 			//do while CToken is not empty & there are still alerts modified after lastPoll
 			while (!string.IsNullOrEmpty(updatedAlerts.CToken) && keepPolling);
+
+			// The first alert is the newest modification, which the next poll has already seen.
+			if (DateTime.TryParse(newestAlert?.Context["Alert"]?["Properties"]?["Essentials"]?["LastModifiedDateTime"]?.InnerText, out var lastModified)
+				&& lastModified > azureSubscription.LastModifiedAlertDateTime)
+			{
+				azureSubscription.LastModifiedAlertDateTime = lastModified;
+			}
 
 			return filteredAlerts;
 		}

@@ -165,6 +165,8 @@ namespace Stubs.Servers
             incident["callDate"] = now;
             incident["creationDate"] = now;
             incident["modificationDate"] = now;
+            incident["briefDescription"] = incident["briefDescription"] ?? JValue.CreateNull();
+            incident["request"] = incident["request"] ?? JValue.CreateNull();
             incident["closed"] = incident["closed"] ?? false;
             incidents.Add(incident);
             return incident;
