@@ -9,7 +9,7 @@ namespace JalvaNia.SMConnector.Tests
     public class ServiceStartTests
     {
         [Fact]
-        public void MonoServiceStartWithoutLicenceLogsRefusalAndStops()
+        public void MonoServiceStartWithoutLicenceLogsRefusalAndStopsWithItsHeartbeat()
         {
             var testDirectory = AppDomain.CurrentDomain.BaseDirectory;
             var configuration = new DirectoryInfo(testDirectory).Parent.Name;
@@ -31,7 +31,7 @@ namespace JalvaNia.SMConnector.Tests
             try
             {
                 var deadline = DateTime.Now.AddMinutes(1);
-                while (DateTime.Now < deadline && !(File.Exists(log) && ReadShared(log).Contains("SERVICE_STOP:")))
+                while (DateTime.Now < deadline && !(File.Exists(log) && ReadShared(log).Contains("Heartbeat exception")))
                 {
                     Thread.Sleep(500);
                 }
@@ -42,6 +42,8 @@ namespace JalvaNia.SMConnector.Tests
                 Assert.Contains("SERVICE_STOP_LICENSE: Service stops, no valid license", text);
                 Assert.Contains("SERVICE_STOP: Service stopped", text);
                 Assert.DoesNotContain("CONFIG_LOADED", text);
+                Assert.Contains("[Debug] Heartbeat class initialized, interval 30 seconds", text);
+                Assert.Contains("[Debug] Heartbeat exception, System.Threading.ThreadAbortException", text);
             }
             finally
             {
