@@ -34,17 +34,6 @@ namespace JalvaNia.SMConnector.Tests
                 new DateTimeProvider());
         }
 
-        private static Link Start(string mappings, params Connection[] connections)
-        {
-            var link = new Link(LinkTests.MappingFile(mappings), 3);
-            foreach (var connection in connections)
-            {
-                connection.Subscribe(link);
-                connection.StartPolling();
-            }
-            return link;
-        }
-
         [Fact]
         public void PolledAlertsComeOntoTheLinkAndLaterChangesAsUpdates()
         {
@@ -55,7 +44,7 @@ namespace JalvaNia.SMConnector.Tests
                 azure.ChangeAlert(changedBefore, e => e["alertState"] = "Acknowledged");
                 Thread.Sleep(1100);
                 var connection = new AzureMonitorConnection(Handler(azure, "secret", SubscriptionA), 1, "az");
-                var link = Start(AzureMapping, connection);
+                var link = LinkTests.Join(AzureMapping, 3, connection);
                 try
                 {
                     Thread.Sleep(1100);
@@ -96,7 +85,7 @@ namespace JalvaNia.SMConnector.Tests
             using (var topDesk = new TopDeskServer("api", "app-pass"))
             {
                 var connection = new AzureMonitorConnection(Handler(azure, "secret", SubscriptionA), 1, "az");
-                var link = Start(ScomTopDeskTests.TopDeskMapping + AzureMapping, connection,
+                var link = LinkTests.Join(ScomTopDeskTests.TopDeskMapping + AzureMapping, 3, connection,
                     new TopDeskConnection(1, new TopDeskV1_0_0ConnectionHandler("app-pass", "api", topDesk.Url), "td"));
                 try
                 {
@@ -126,7 +115,7 @@ namespace JalvaNia.SMConnector.Tests
                 var closed = azure.AddAlert(SubscriptionB, "vm-down", "Sev0");
                 var acknowledged = azure.AddAlert(SubscriptionB, "disk-full", "Sev2");
                 var incidents = new[] { closed, acknowledged }.Select(id => (string)topDesk.AddIncident(new JObject { ["externalNumber"] = id, ["briefDescription"] = "x" })["number"]).ToList();
-                var link = Start(AzureMapping,
+                var link = LinkTests.Join(AzureMapping, 3,
                     new AzureMonitorConnection(Handler(azure, "secret", SubscriptionA, SubscriptionB), 3600, "az"),
                     new TopDeskConnection(1, new TopDeskV1_0_0ConnectionHandler("app-pass", "api", topDesk.Url), "td"));
                 try

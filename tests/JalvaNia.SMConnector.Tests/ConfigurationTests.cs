@@ -56,11 +56,7 @@ namespace JalvaNia.SMConnector.Tests
 
         internal static string ServiceLog()
         {
-            using (var stream = new FileStream((string)Field(Service.Log, "filePath"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(stream))
-            {
-                return reader.ReadToEnd();
-            }
+            return ServiceStartTests.ReadShared((string)Field(Service.Log, "filePath"));
         }
 
         [Fact]

@@ -28,6 +28,21 @@ namespace JalvaNia.SMConnector.Tests
             return condition();
         }
 
+        /// <summary>
+        /// Subscribes the connections to a new Link and starts their polling, as
+        /// Service.TryCreateConnection does.
+        /// </summary>
+        internal static Link Join(string mappings, int id, params Connection[] connections)
+        {
+            var link = new Link(MappingFile(mappings), id);
+            foreach (var connection in connections)
+            {
+                connection.Subscribe(link);
+                connection.StartPolling();
+            }
+            return link;
+        }
+
         private const string Constant = "<mappings connectorId=\"{0}\"><mapping><target name=\"BriefDescription\" value=\"x\" /></mapping></mappings>";
 
         [Fact]

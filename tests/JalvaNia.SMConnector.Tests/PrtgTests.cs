@@ -102,17 +102,9 @@ namespace JalvaNia.SMConnector.Tests
             {
                 var closed = (string)topDesk.AddIncident(new JObject { ["externalNumber"] = "2001" })["number"];
                 var open = (string)topDesk.AddIncident(new JObject { ["externalNumber"] = "2002" })["number"];
-                var link = new Link(LinkTests.MappingFile(TopDeskMapping + PrtgMapping), 8);
-                Connection[] connections =
-                {
+                var link = LinkTests.Join(TopDeskMapping + PrtgMapping, 8,
                     new PrtgConnection(new PrtgConnectionHandler(new PrtgAPIHandler(new PrtgAPIEndpoint(prtg.Url, null, "prtgadmin", "hash")), FreePort()), "prtg"),
-                    new TopDeskConnection(1, new TopDeskV1_0_0ConnectionHandler("app-pass", "api", topDesk.Url), "td")
-                };
-                foreach (var connection in connections)
-                {
-                    connection.Subscribe(link);
-                    connection.StartPolling();
-                }
+                    new TopDeskConnection(1, new TopDeskV1_0_0ConnectionHandler("app-pass", "api", topDesk.Url), "td"));
                 try
                 {
                     Thread.Sleep(1100);

@@ -35,19 +35,10 @@ namespace JalvaNia.SMConnector.Tests
         /// </summary>
         private Link Start(TopDeskServer topDesk, string mappings, int? newResolutionState, int? increment = null)
         {
-            var link = new Link(LinkTests.MappingFile(mappings), 1);
             var sdkHandler = new ScomSdkHandler(scomServer, "CORP", "svc-scom", new SecureString(), connectorGuid);
-            Connection[] connections =
-            {
+            return LinkTests.Join(mappings, 1,
                 new ScomConnection(1, new ScomConnectorConnectionHandler(sdkHandler, 10), newResolutionState, increment, "scom"),
-                new TopDeskConnection(1, new TopDeskV1_0_0ConnectionHandler("app-pass", "api", topDesk.Url), "td")
-            };
-            foreach (var connection in connections)
-            {
-                connection.Subscribe(link);
-                connection.StartPolling();
-            }
-            return link;
+                new TopDeskConnection(1, new TopDeskV1_0_0ConnectionHandler("app-pass", "api", topDesk.Url), "td"));
         }
 
         private Guid Raise(string name, byte resolutionState = 0, bool monitor = false)

@@ -54,7 +54,7 @@ namespace JalvaNia.SMConnector.Tests
             }
         }
 
-        private static string ReadShared(string path)
+        internal static string ReadShared(string path)
         {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (var reader = new StreamReader(stream))
