@@ -18,7 +18,6 @@ namespace Stubs.Servers
         private readonly List<JObject> alerts = new List<JObject>();
         private readonly HashSet<string> tokens = new HashSet<string>();
         private readonly Dictionary<string, List<JObject>> pages = new Dictionary<string, List<JObject>>();
-        private DateTime last = DateTime.MinValue;
 
         public AzureServer(string clientId, string clientSecret)
         {
@@ -191,9 +190,7 @@ namespace Stubs.Servers
 
         private DateTime Now()
         {
-            var now = DateTime.UtcNow;
-            last = now > last ? now : last.AddMilliseconds(1);
-            return last;
+            return Unique(DateTime.UtcNow);
         }
     }
 }

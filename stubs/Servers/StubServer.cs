@@ -14,6 +14,7 @@ namespace Stubs.Servers
     public abstract class StubServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
+        private DateTime last = DateTime.MinValue;
         protected readonly object Sync = new object();
 
         protected StubServer()
@@ -40,6 +41,15 @@ namespace Stubs.Servers
         /// Answers one request: the path without the leading slash, its query and body.
         /// </summary>
         protected abstract Response Handle(string method, string path, NameValueCollection query, string authorization, string body);
+
+        /// <summary>
+        /// The given time, or a millisecond past the last one given, so no two changes share a time.
+        /// </summary>
+        protected DateTime Unique(DateTime now)
+        {
+            last = now > last ? now : last.AddMilliseconds(1);
+            return last;
+        }
 
         protected static Response Json(int status, object body)
         {

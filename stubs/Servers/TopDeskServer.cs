@@ -15,7 +15,6 @@ namespace Stubs.Servers
         private readonly string password;
         private readonly List<JObject> incidents = new List<JObject>();
         private readonly HashSet<string> tokens = new HashSet<string>();
-        private DateTime last = DateTime.MinValue;
 
         public TopDeskServer(string user, string password)
         {
@@ -174,9 +173,7 @@ namespace Stubs.Servers
 
         private DateTime Now()
         {
-            var now = DateTime.Now;
-            last = now > last ? now : last.AddMilliseconds(1);
-            return last;
+            return Unique(DateTime.Now);
         }
 
         private bool IsBasic(string authorization)
