@@ -421,15 +421,24 @@ namespace JalvaNia.SMConnector
 
         private void SaveConfig()
         {
+            // The watcher is off while the file is written, so no reload reads it half written;
+            // touching the file after the last write fires the reload that builds the links.
+            if (configurationWatcher != null)
+            {
+                configurationWatcher.EnableRaisingEvents = false;
+            }
+
+            // Mono's Configuration.Save writes no change made inside the collection elements, and
+            // empties the section once an element changed while it was read (a subscription id).
+            // So the file as read before the save is written back, with the moved passwords.
+            var document = new XmlDocument();
+            document.Load(configurationBase.FilePath);
+
             // ForceSave makes the section be written even if the configuration system sees no
             // change.
             configuration.SectionInformation.ForceSave = true;
             configurationBase.Save(ConfigurationSaveMode.Modified);
 
-            // Mono's Configuration.Save writes no change made inside the collection elements, so
-            // the moved passwords are written to their connection elements in the file as well.
-            var document = new XmlDocument();
-            document.Load(configurationBase.FilePath);
             foreach (LinkConfiguration linkElement in configuration.Configuration)
             {
                 foreach (ConnectionConfiguration connectionElement in linkElement)
@@ -444,6 +453,11 @@ namespace JalvaNia.SMConnector
                 }
             }
             document.Save(configurationBase.FilePath);
+            if (configurationWatcher != null)
+            {
+                configurationWatcher.EnableRaisingEvents = true;
+                File.SetLastWriteTimeUtc(configurationBase.FilePath, DateTime.UtcNow);
+            }
 
             Log.LogEvent("CONFIG_SAVE");
         }

@@ -38,15 +38,20 @@ namespace JalvaNia.SMConnector.Tests
             var file = Path.Combine(folder, "test.config");
             if (links != null)
             {
-                File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><configSections>"
-                    + "<section name=\"applicationConfiguration\" type=\"JalvaNia.SMConnector.Configuration.ApplicationConfiguration, JalvaNia.SMConnector\" />"
-                    + $"</configSections><applicationConfiguration><connectorConfiguration logLevel=\"INFO\">{links}</connectorConfiguration></applicationConfiguration></configuration>");
+                Write(file, links);
             }
             service = service ?? new Service();
             var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
             typeof(Service).GetField("configurationBase", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, configuration);
             typeof(Service).GetMethod("ReloadConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { false });
             return service;
+        }
+
+        private static void Write(string file, string links)
+        {
+            File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><configSections>"
+                + "<section name=\"applicationConfiguration\" type=\"JalvaNia.SMConnector.Configuration.ApplicationConfiguration, JalvaNia.SMConnector\" />"
+                + $"</configSections><applicationConfiguration><connectorConfiguration logLevel=\"INFO\">{links}</connectorConfiguration></applicationConfiguration></configuration>");
         }
 
         internal static List<Link> Links(Service service)
@@ -98,22 +103,34 @@ namespace JalvaNia.SMConnector.Tests
         {
             var folder = Folder();
             File.WriteAllText(Path.Combine(folder, "mapping.xml"), Mapping);
-            var service = Reload(folder,
+            Write(Path.Combine(folder, "test.config"),
                 $"<link id=\"1\" mappingFile=\"{folder}/mapping.xml\">"
                 + "<connection id=\"td\" connectionType=\"TOPdesk\" server=\"http://127.0.0.1:1/\" user=\"u\" password=\"s3cret\" pollingInterval=\"3600\" />"
-                + "</link>");
+                + "<connection id=\"az\" connectionType=\"AzureMonitor\" domain=\"t\" user=\"c\" password=\"az-s3cret\" pollingInterval=\"3600\">"
+                + "<subscription id=\"6f9619ff-8b86-d011-b42d-00c04fc964ff\"><filter><property id=\"alertState\" value=\"New\" /></filter></subscription>"
+                + "</connection></link>");
+            // The watcher as OnStart sets it; its reload reopens the test's file as ReloadConfig(true)
+            // reopens the exe's.
+            var service = new Service();
+            var watcher = new FileSystemWatcher { Path = folder, Filter = "test.config", EnableRaisingEvents = true };
+            watcher.Changed += delegate { Reload(folder, null, service); };
+            typeof(Service).GetField("configurationWatcher", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, watcher);
+            Reload(folder, null, service);
             try
             {
-                Assert.Empty(Links(service));
                 var saved = File.ReadAllText(Path.Combine(folder, "test.config"));
                 Assert.DoesNotContain("s3cret", saved);
-                Assert.Contains("password=\"\"", saved);
+                Assert.Equal(2, saved.Split(new[] { "password=\"\"" }, StringSplitOptions.None).Length - 1);
                 Assert.Matches("securePassword=\"[A-Za-z0-9+/=]{8,}\"", saved);
+                Assert.Contains("<subscription id=\"6f9619ff-8b86-d011-b42d-00c04fc964ff\">", saved);
+                Assert.Contains("<property id=\"alertState\" value=\"New\" />", saved);
 
-                Reload(folder, null, service);
-
-                var connection = Links(service).Single().Records.Keys.Single();
-                Assert.Equal("s3cret", Field(Field(connection, "connectionHandler"), "topDeskPassword"));
+                Assert.True(LinkTests.WaitFor(() => Links(service).Count > 0));
+                var connections = Links(service).Last().Records.Keys.ToList();
+                Assert.Equal("s3cret", Field(Field(connections.OfType<TopDeskConnection>().Single(), "connectionHandler"), "topDeskPassword"));
+                var subscription = ((List<AzureSubscription>)Field(Field(connections.OfType<AzureMonitorConnection>().Single(), "connectionHandler"), "subscriptions")).Single();
+                Assert.Equal("New", subscription.FilterParameters["alertState"]);
+                Assert.DoesNotContain("CONFIG_EXCEPTION", ServiceLog());
             }
             finally
             {
