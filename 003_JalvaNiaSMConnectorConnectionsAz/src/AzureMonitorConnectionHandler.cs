@@ -112,6 +112,8 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor
 				try
 				{
 					alerts.AddRange(GetAlertsOfSubscription(subscription, pollStart));
+					// Only a poll that succeeded moves the window, so a failed one is fetched again.
+					subscription.LastPoll = pollStart;
 				}
 				//If the API authentication fails, log it
 				catch (AggregateException aggrE) when (aggrE.InnerException is APIAuthenticationException apiAuthEx)
@@ -128,8 +130,6 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor
 				{
 					log.LogEvent("CONN_AZUREMONITOR_INVALID_URI", invUriE, invUriE.Message, subscription.Guid, invUriE.Call);
 				}
-				// Runs even after a logged failure, so a failed window is not polled again.
-				subscription.LastPoll = pollStart;
 			}
 			return alerts;
 		}
@@ -443,8 +443,8 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor
 			{
 				log.LogDebugMessage($"AzureSubscription {subscriptionId} did not have a previously updated alert");
 			}
-			//Keep on polling
-			return true;
+			//Not older, so the alert is added and polling goes on
+			return false;
 		}
 	}
 }

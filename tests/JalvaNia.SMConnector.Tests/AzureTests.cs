@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using JalvaNia.SMConnector.Connections.AzureMonitor;
 using JalvaNia.SMConnector.Connections.AzureMonitor.API;
 using JalvaNia.SMConnector.Connections.Common;
+using JalvaNia.SMConnector.Connections.Common.API;
 using JalvaNia.SMConnector.Connector.Connections.TopDesk;
 using JalvaNia.SMConnector.Core.Connector;
 using JalvaNia.SMConnector.Core.DataClasses;
@@ -131,6 +133,60 @@ namespace JalvaNia.SMConnector.Tests
                 {
                     link.Dispose();
                 }
+            }
+        }
+
+        /// <summary>
+        /// The replacement's alerts endpoint, which a test can take down or whose replies it can change.
+        /// </summary>
+        private class Endpoint : IAPIEndpoint
+        {
+            private readonly AzureMonitorAPIEndpoint endpoint;
+            public bool Down;
+            public Action<JObject> Change = reply => { };
+
+            public Endpoint(string url)
+            {
+                endpoint = new AzureMonitorAPIEndpoint(url);
+            }
+
+            public async Task<JObject> TrySendAsync(IAPICall apiCall)
+            {
+                if (Down)
+                {
+                    throw new HttpClientTimeoutOrCanceledException();
+                }
+                var reply = await endpoint.TrySendAsync(apiCall);
+                Change(reply);
+                return reply;
+            }
+        }
+
+        [Fact]
+        public void FailedPollIsFetchedAgainAndAnUpdateWithoutModifiedTimeIsKept()
+        {
+            using (var azure = new AzureServer("client", "secret"))
+            {
+                var endpoint = new Endpoint(azure.Url);
+                var handler = new AzureMonitorConnectionHandler(new AzureMonitorAPIHandler("tenant", "client", "secret", endpoint, new AzureMonitorAPIEndpoint(azure.Url)),
+                    new List<AzureSubscription> { new AzureSubscription { Guid = SubscriptionA, FilterParameters = new Dictionary<string, string>(), IncludeContext = true } },
+                    new DateTimeProvider());
+                Thread.Sleep(1100);
+                var id = azure.AddAlert(SubscriptionA, "vm-down", "Sev0");
+                Thread.Sleep(1100);
+
+                endpoint.Down = true;
+                Assert.Empty(handler.GetAlerts());
+                endpoint.Down = false;
+                var alert = handler.GetAlerts().Single();
+                Assert.Equal(id, alert.AlertId);
+                Assert.False(alert.IsUpdate);
+
+                azure.ChangeAlert(id, e => e["alertState"] = "Acknowledged");
+                endpoint.Change = reply => reply["value"].ToList().ForEach(a => ((JObject)a["properties"]["essentials"]).Remove("lastModifiedDateTime"));
+                alert = handler.GetAlerts().Single();
+                Assert.Equal(id, alert.AlertId);
+                Assert.True(alert.IsUpdate);
             }
         }
 

@@ -92,7 +92,7 @@ namespace JalvaNia.SMConnector.Connections.AzureMonitor.API
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
-                log.LogDebugMessage($"Api request exception, baseAddress: {client.BaseAddress}");
+                log.LogDebugMessage($"Api request exception, baseAddress: {baseAddress}, exception: {ex}");
                 throw new HttpClientTimeoutOrCanceledException();
             }
             catch (Exception ex) when (ex is UriFormatException || ex is ArgumentException)
