@@ -38,7 +38,14 @@ namespace JalvaNia.SMConnector.Connections.Prtg {
 			SetUp(hostConfiguration, webserverPort);
 			
 			//Get the status to check if the api link works and parse the users time zone
-			var status = this.apiHandler.Execute(new GetStatusCall()) as GetStatusResult;
+			GetStatusResult status;
+			try {
+				status = this.apiHandler.Execute(new GetStatusCall()) as GetStatusResult;
+			} catch {
+				// The web server started above is released when the connection can't be made
+				host.Dispose();
+				throw;
+			}
 			LoadTimeZone(status?.UserTimeZone);
 			
 			//Log

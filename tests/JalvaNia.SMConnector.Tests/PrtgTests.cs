@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Threading;
 using JalvaNia.SMConnector.Connections.Prtg;
 using JalvaNia.SMConnector.Connections.Prtg.API;
+using JalvaNia.SMConnector.Connections.Prtg.Exceptions;
 using JalvaNia.SMConnector.Connector.Connections.TopDesk;
 using JalvaNia.SMConnector.Core.Connector;
 using Newtonsoft.Json.Linq;
@@ -90,6 +92,31 @@ namespace JalvaNia.SMConnector.Tests
                 finally
                 {
                     service.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void UnreachablePrtgFailsTheStartAndSensorTimesAreReadInAnyCulture()
+        {
+            var unreachable = new PrtgAPIHandler(new PrtgAPIEndpoint($"http://127.0.0.1:{FreePort()}/", null, "prtgadmin", "hash"));
+            Assert.Throws<APIExecuteException>(() => new PrtgConnectionHandler(unreachable, FreePort()));
+
+            using (var prtg = Prtg())
+            {
+                prtg.SetSensor(new JObject { ["objid"] = 2003, ["name"] = "Ping", ["status"] = "Down", ["lastup_raw"] = 43831.5 });
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("nl-NL");
+                try
+                {
+                    using (var handler = new PrtgConnectionHandler(new PrtgAPIHandler(new PrtgAPIEndpoint(prtg.Url, null, "prtgadmin", "hash")), FreePort()))
+                    {
+                        Assert.Equal("01/01/2020 12:00:00", handler.GetSensorInformation(2003).RunQuery("/alertProperties/LastupUtc"));
+                    }
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
                 }
             }
         }

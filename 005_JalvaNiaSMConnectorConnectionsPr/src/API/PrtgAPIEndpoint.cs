@@ -55,12 +55,14 @@ namespace JalvaNia.SMConnector.Connections.Prtg.API
                         return null;
                 }
 
+                // Waits for the request without throwing, so a timeout shows as a canceled task.
+                ((IAsyncResult)task).AsyncWaitHandle.WaitOne();
                 if (task.IsCanceled)
                     throw new Exceptions.HttpClientTimeoutOrCanceledException();
 
-                // Blocks until the request finishes; a failure surfaces as AggregateException,
-                // which the filter below does not catch.
-                response = task.Result;
+                // A failed request rethrows its own HttpRequestException, which the filter below
+                // catches.
+                response = task.GetAwaiter().GetResult();
 
                 log.LogDebugMessage($"Status code: {response.StatusCode}");
                 if (response.StatusCode == HttpStatusCode.Unauthorized)

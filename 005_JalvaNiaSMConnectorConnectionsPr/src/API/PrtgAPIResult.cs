@@ -263,7 +263,7 @@ namespace JalvaNia.SMConnector.Connections.Prtg.API
             try
             {
                 var rawDateTime = rawBaseDateTime;
-                rawDateTime = rawDateTime.AddDays(Convert.ToDouble(rawValue));
+                rawDateTime = rawDateTime.AddDays(Convert.ToDouble(rawValue, CultureInfo.InvariantCulture));
                 // Invariant culture keeps the output format the same on every host; the kind stays
                 // UTC from the base date.
                 return rawDateTime.ToString(CultureInfo.InvariantCulture);
