@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -196,17 +197,16 @@ namespace JalvaNia.SMConnector.Connections.Scom
                     lock (record)
                     {
                         record.State = TransferState.HandlingAck;
-                        // Spins until the removal succeeds; the id was added above, so removal is
-                        // expected to succeed once no other thread holds it.
-                        while (!handling.TryRemove(alert.AlertId, out _)) { }
+                        // The id may already be gone when the record was canceled meanwhile.
+                        handling.TryRemove(alert.AlertId, out _);
 
                         Link.NotifyObservers(record);
                     }
                 }
             }).ContinueWith(result =>
             {
-                // Any exception in the task above sends the record to Error. Its alert id stays in
-                // the handling set because removal happens only on success.
+                // Any exception in the task above sends the record to Error. The notification
+                // reaches this connection too, whose HandleCanceledRecord clears the alert id.
                 record.State = TransferState.Canceled;
                 Link.NotifyObservers(record);
                 if (result.Exception?.InnerException is ConnectionAuthenticationException)
@@ -242,8 +242,8 @@ namespace JalvaNia.SMConnector.Connections.Scom
         }
 
         /// <summary>
-        /// async void, so an exception other than ConnectionAuthenticationException, including one
-        /// from an awaited acknowledgement, is not caught here.
+        /// async void, so every exception is caught here; a failed acknowledgement is logged and
+        /// the other alerts of the poll still go on.
         /// </summary>
         protected override async void Poll()
         {
@@ -259,7 +259,14 @@ namespace JalvaNia.SMConnector.Connections.Scom
                         string.IsNullOrEmpty(alert.TicketId))
                     {
                         log.LogEvent("CONN_SCOM_POLL_CLOSED_ALERT", null, id, alert.AlertId);
-                        await connectionHandler.AcknowledgeAlert(alert);
+                        try
+                        {
+                            await connectionHandler.AcknowledgeAlert(alert);
+                        }
+                        catch (Exception exception)
+                        {
+                            log.LogEvent("RECORD_PROCESSING_EXCEPTION", exception, id, alert.AlertId);
+                        }
                     }
                     else
                     {
@@ -270,6 +277,10 @@ namespace JalvaNia.SMConnector.Connections.Scom
             catch (ConnectionAuthenticationException exception)
             {
                 log.LogEvent("CONN_SCOM_CONNECT_FAILURE", exception, exception.Hostname, exception.Username, id);
+            }
+            catch (Exception exception)
+            {
+                log.LogEvent("CONN_SCOM_NEW_UNEXPECTED", exception);
             }
         }
 

@@ -60,7 +60,10 @@ namespace JalvaNia.SMConnector.Connections.Scom
             {
                 // Throws for an alert that GetAlerts never returned, or one whose entry was
                 // already removed by MoveWindow.
-                monitoringAlert = handling[alert];
+                lock (window)
+                {
+                    monitoringAlert = handling[alert];
+                }
             }
             catch (Exception e)
             {
@@ -68,11 +71,15 @@ namespace JalvaNia.SMConnector.Connections.Scom
             }
 
             // First throws when nothing matches, so the null check below is reached only if the
-            // queue holds a null entry.
-            var windowAlert = window.First(element =>
+            // queue holds a null entry. Read under the lock, as MoveWindow dequeues meanwhile.
+            IInternalMonitoringAlert windowAlert;
+            lock (window)
             {
-                return element.AlertId == monitoringAlert?.AlertId.ToString();
-            });
+                windowAlert = window.First(element =>
+                {
+                    return element.AlertId == monitoringAlert?.AlertId.ToString();
+                });
+            }
 
             if (windowAlert == null)
             {
