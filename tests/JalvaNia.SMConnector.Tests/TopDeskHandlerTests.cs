@@ -36,7 +36,9 @@ namespace JalvaNia.SMConnector.Tests
                     Caller = new Caller { DynamicName = "Monitoring" },
                     BriefDescription = "Disk full",
                     Request = "Disk C: on web01 is full",
-                    ExternalNumber = "alert-1"
+                    ExternalNumber = "alert-1",
+                    Costs = 12.5f,
+                    OptionalFields1 = new OptionalFields { Searchlist0 = new Reference(ReferenceType.name, "Server room") }
                 };
 
                 var record = handler.CreateTicket(request, Record("alert-1")).Result;
@@ -47,6 +49,8 @@ namespace JalvaNia.SMConnector.Tests
                 Assert.Equal("Disk C: on web01 is full", (string)incident["request"]);
                 Assert.Equal("Monitoring", (string)incident["caller"]["dynamicName"]);
                 Assert.Equal("alert-1", (string)incident["externalNumber"]);
+                Assert.Equal(12.5, (double)incident["costs"]);
+                Assert.Equal(new JObject { ["name"] = "Server room" }, incident["optionalFields1"]["searchlist0"]);
                 Assert.IsType<TicketAlreadyExistsException>(Inner(() => handler.CreateTicket(request, Record("alert-2", "I 0001")).Wait()));
                 Assert.Single(server.Incidents);
             }
@@ -116,7 +120,10 @@ namespace JalvaNia.SMConnector.Tests
                 var poll = Inner(() => wrong.GetTicketsSince(DateTime.Now).Wait());
                 Assert.IsType<RequestFailedException>(poll);
                 Assert.Equal("Invalid username or password", poll.Message);
-                Assert.IsType<RecordProcessingException>(Inner(() => wrong.CreateTicket(new TOPdeskCreateTicketRequest(), Record("a")).Wait()));
+                var create = Inner(() => wrong.CreateTicket(new TOPdeskCreateTicketRequest(), Record("a")).Wait());
+                Assert.IsType<RecordProcessingException>(create);
+                Assert.IsType<RequestFailedException>(create.InnerException);
+                Assert.Equal("Invalid username or password", create.InnerException.Message);
 
                 var login = Inner(() => new TopDeskV1_0_0ConnectionHandler("wrong", "operator", server.Url, false).GetTicketsSince(DateTime.Now).Wait());
                 Assert.IsType<ConnectionAuthenticationException>(login);

@@ -245,7 +245,8 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
                 lock (record)
                 {
                     // Remove the record from the list now, the Records moves to the backend successfully.
-                    while (!handling.TryRemove(record.Alert.AlertId, out _)) ;
+                    // A record canceled meanwhile was already removed.
+                    handling.TryRemove(record.Alert.AlertId, out _);
 
                     record.State = TransferState.HandlingAck;
 
@@ -312,8 +313,9 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
         {
             if (record.Creator != this)
             {
-                // Needed in case we have foreign cancellations, we need to clean up the handling list
-                while (!handling.TryRemove(record.Alert.AlertId, out _)) ;
+                // Needed in case we have foreign cancellations, we need to clean up the handling list;
+                // a record already handled or never added is not in it
+                handling.TryRemove(record.Alert.AlertId, out _);
             }
 
             // After cleanup, cancelled records follow the same path as done records, removing them

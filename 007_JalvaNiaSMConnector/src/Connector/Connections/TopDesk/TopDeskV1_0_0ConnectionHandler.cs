@@ -34,6 +34,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
         private bool useApplicationPassword;
         private string topDeskApItoken;
         private DateTime tokenDate;
+        private readonly object tokenLock = new object();
 
         public TopDeskV1_0_0ConnectionHandler(string topDeskPassword, string topDeskUsername, string topDeskHostname, bool useApplicationPassword = true)
         {
@@ -56,8 +57,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
         
 
         /// <summary>
-        /// The finalizer also calls LogoutTopDesk, which sends a request on a client that may
-        /// already be disposed.
+        /// The finalizer sends no logout: a request there could block or end the process.
         /// </summary>
         ~TopDeskV1_0_0ConnectionHandler()
         {
@@ -90,14 +90,20 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
             catch (RecordProcessingException e)
             {
                 // Only this exact server message triggers one re-login and a single retry; any
-                // other RecordProcessingException is swallowed and ends in the null-result
-                // exception below.
+                // other RecordProcessingException goes on to the caller.
                 if (e.InnerException?.Message == "No authentication code was supplied for creating this incident")
                 {
                     log.LogDebugMessage("Unauthorized response returned from TOPdesk, get a new token and try again");
                     // LoginTopDesk blocks on its own request with Wait() inside this async method.
-                    LoginTopDesk();
+                    lock (tokenLock)
+                    {
+                        LoginTopDesk();
+                    }
                     result = await CreateTicketInternal(serializedTicket, record.Id.ToString());
+                }
+                else
+                {
+                    throw;
                 }
             }
 
@@ -275,7 +281,7 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
             string path = "tas/api/incidents";
             // Asks for at most one open incident, newest first, so the most recently created match
             // is returned.
-            var body = $"external_number={externalNumber}&closed=false&page_size=1&order_by=creation_date+DESC";
+            var body = $"external_number={Uri.EscapeDataString(externalNumber)}&closed=false&page_size=1&order_by=creation_date+DESC";
             log.LogDebugMessage($"Using parameters \"{body}\" to fetch incident with external number \"{externalNumber}\" from topdesk.");
             var messageTask = SendMessageToTopdesk(path, Method.Get, body, null);
             var result = await messageTask;
@@ -405,11 +411,15 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
         /// </summary>
         private void CheckTokenDate()
         {
-            // Renews two hours before the eight-hour expiry assumed by LogoutTopDesk.
-            if (DateTime.Compare(tokenDate.AddHours(6), DateTime.Now) < 0)
+            // Renews two hours before the eight-hour expiry assumed by LogoutTopDesk; one
+            // request at a time logs in, the others then see the new token.
+            lock (tokenLock)
             {
-                log.LogDebugMessage($"Token expired, requesting new token");
-                LoginTopDesk();
+                if (DateTime.Compare(tokenDate.AddHours(6), DateTime.Now) < 0)
+                {
+                    log.LogDebugMessage($"Token expired, requesting new token");
+                    LoginTopDesk();
+                }
             }
         }
 
@@ -423,11 +433,17 @@ namespace JalvaNia.SMConnector.Connector.Connections.TopDesk
         {
             // Runs before the client is disposed because the logout needs the client; with an
             // application password the token date stays MinValue, so no logout is sent.
-            LogoutTopDesk();
             if (disposing)
             {
-                client.Dispose();
-                client = null;
+                try
+                {
+                    LogoutTopDesk();
+                }
+                finally
+                {
+                    client.Dispose();
+                    client = null;
+                }
             }
         }
 

@@ -54,25 +54,31 @@ namespace JalvaNia.SMConnector.Connections.TopDesk.TOPdesk.Serialization
         [JsonProperty("memo5")] public string Memo5;
 
         /// <summary>
-        /// Search-list values are sent as Reference objects without the ReferenceConverter that the
-        /// caller's reference fields use.
+        /// Search-list values are sent as one typed key, such as {"name": "x"}, with the
+        /// ReferenceConverter that the caller's reference fields use.
         /// </summary>
         [JsonProperty("searchlist0")]
+        [JsonConverter(typeof(ReferenceConverter))]
         public Reference Searchlist0;
 
         [JsonProperty("searchlist1")]
+        [JsonConverter(typeof(ReferenceConverter))]
         public Reference Searchlist1;
 
         [JsonProperty("searchlist2")]
+        [JsonConverter(typeof(ReferenceConverter))]
         public Reference Searchlist2;
 
         [JsonProperty("searchlist3")]
+        [JsonConverter(typeof(ReferenceConverter))]
         public Reference Searchlist3;
 
         [JsonProperty("searchlist4")]
+        [JsonConverter(typeof(ReferenceConverter))]
         public Reference Searchlist4;
 
         [JsonProperty("searchlist5")]
+        [JsonConverter(typeof(ReferenceConverter))]
         public Reference Searchlist5;
     }
 }

@@ -9,9 +9,13 @@ namespace JalvaNia.SMConnector.Connections.TopDesk.TOPdesk.Serialization
     public class ReferenceConverter : JsonConverter {
         /// <summary>
         /// Expects an object with one property such as {"id": "x"}; only the first property is used
-        /// and an empty object throws.
+        /// and an empty object throws. A JSON null leaves the field null.
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) {
+            if (reader.TokenType == JsonToken.Null) {
+                return null;
+            }
+
             var jObject     = JObject.Load(reader);
             var listOfNames = jObject.Properties().Select(p => p.Name).ToList();
             var name        = listOfNames.FirstOrDefault();

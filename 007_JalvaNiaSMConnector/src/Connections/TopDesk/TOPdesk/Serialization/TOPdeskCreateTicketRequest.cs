@@ -127,12 +127,7 @@ namespace JalvaNia.SMConnector.Connections.TopDesk.TOPdesk.Serialization
         [JsonConverter(typeof(ReferenceConverter))]
         public Reference ClosureCode;
 
-        /// <summary>
-        /// The converter is registered here, but its CanConvert accepts only Reference, and the
-        /// field is a float.
-        /// </summary>
         [JsonProperty("costs")]
-        [JsonConverter(typeof(ReferenceConverter))]
         public float? Costs;
 
         [JsonProperty("feedbackRating")]
