@@ -54,14 +54,22 @@ namespace JalvaNia.SMConnector.Tests
                 + "<mapping><target name=\"Action\" value=\"{state}\" /><source name=\"state\" type=\"query\" value=\"//State\">"
                 + "<transform original=\"Closed\" target=\"closed\" /><transform regex=\"^Clo\" target=\"closed-by-regex\" /></source></mapping>"
                 + "<mapping><target name=\"Request\" value=\"[{state}]\" /><source name=\"state\" type=\"query\" value=\"//State\">"
-                + "<transform original=\"Open\" target=\"open\" /></source></mapping>");
+                + "<transform original=\"Open\" target=\"open\" /></source></mapping>"
+                + "<mapping><target name=\"BriefDescription\" value=\"{number}\" /><source name=\"number\" type=\"property\" value=\"Description\">"
+                + "<transform regex=\"\\d{2}\" target=\"two digits\" /></source></mapping>"
+                + "<mapping><target name=\"FeedbackMessage\" value=\"{name}\" /><source name=\"name\" type=\"property\" value=\"Name\">"
+                + "<transform original=\"{full}\" target=\"braces\" /></source></mapping>");
             var ticket = new TOPdeskCreateTicketRequest();
+            var alert = Alert();
+            alert.Name = "{full}";
 
-            mappings.AlertToTicket(Alert(), ticket);
+            mappings.AlertToTicket(alert, ticket);
 
             Assert.Equal("closed-by-regex", ticket.Status);
             Assert.Equal("closed", ticket.Action);
             Assert.Equal("[]", ticket.Request);
+            Assert.Equal("two digits", ticket.BriefDescription);
+            Assert.Equal("braces", ticket.FeedbackMessage);
         }
 
         [Fact]

@@ -104,9 +104,9 @@ namespace JalvaNia.SMConnector.Core.Connector
         public virtual void Unsubscribe()
         {
             LogWrapper.Instance.Log.LogDebugMessage($"Unsubscribe invoked for connection with id {id}");
-            // Only the observer entry is removed; the subscription field stays set, so Subscribe
-            // afterwards still returns early.
+            // The subscription is cleared, so a later Subscribe joins a link again.
             subscription?.Dispose();
+            subscription = null;
         }
 
         /// <summary>

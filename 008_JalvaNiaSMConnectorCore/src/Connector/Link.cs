@@ -46,9 +46,17 @@ namespace JalvaNia.SMConnector.Core.Connector
 
             // load mapping file
             mappingsDictionary = new Dictionary<string, Mappings<object>>();
-            // A bad mapping file at construction throws out of the constructor; there is no retry
-            // here.
-            LoadMappingFile();
+            // A bad mapping file at construction throws out of the constructor, after the watcher
+            // is released; there is no retry here.
+            try
+            {
+                LoadMappingFile();
+            }
+            catch
+            {
+                mappingFileWatcher.Dispose();
+                throw;
+            }
 
             observers = new List<IObserver<Message>>();
             Records = new ConcurrentDictionary<Connection, List<Record>>();
@@ -77,15 +85,18 @@ namespace JalvaNia.SMConnector.Core.Connector
                 return;
             }
 
-            // The per-connection List is not thread safe; concurrent Add calls for one connection
-            // may race.
-            Records[conn].Add(record);
+            // The per-connection List is not thread safe, so it is changed under the lock that
+            // RemoveRecord takes.
+            lock (Records)
+            {
+                Records[conn].Add(record);
+            }
             LogWrapper.Instance.Log.LogDebugMessage($"Record {record.Id} added to the link");
             Message m = new Message(record);
             
-            // Observers are notified synchronously; one that subscribes or unsubscribes during
-            // this loop makes the enumeration throw.
-            foreach (var observer in observers)
+            // Observers are notified synchronously, from a copy, so one that subscribes or
+            // unsubscribes meanwhile does not break the loop.
+            foreach (var observer in Observers())
                 observer.OnNext(m);
         }
 
@@ -189,10 +200,11 @@ namespace JalvaNia.SMConnector.Core.Connector
                         throw new MappingMalformedException("Mapping file did not pass validation");
                     lock (this)
                     {
-                        // A new dictionary is built and swapped in; a duplicate ConnectorId throws
-                        // in Add, with the field already pointing at the partly filled one.
-                        mappingsDictionary = new Dictionary<string, Mappings<object>>();
-                        mappingFile.MappingsList.ForEach((mappings) => { mappingsDictionary.Add(mappings.ConnectorId, mappings); });
+                        // A new dictionary is built and swapped in when full; a duplicate
+                        // ConnectorId throws in Add and leaves the previous mappings in place.
+                        var loadedMappings = new Dictionary<string, Mappings<object>>();
+                        mappingFile.MappingsList.ForEach((mappings) => { loadedMappings.Add(mappings.ConnectorId, mappings); });
+                        mappingsDictionary = loadedMappings;
                         LogWrapper.Instance.Log.LogEvent("LINK_MAPPING_LOADED", null, id, mappingFilePath);
                     }
                 }
@@ -215,8 +227,16 @@ namespace JalvaNia.SMConnector.Core.Connector
         {
             Message m = new Message(record);
             
-            foreach (var observer in observers)
+            foreach (var observer in Observers())
                 observer.OnNext(m);
+        }
+
+        private IObserver<Message>[] Observers()
+        {
+            lock (observers)
+            {
+                return observers.ToArray();
+            }
         }
         
         /// <summary>
@@ -230,12 +250,15 @@ namespace JalvaNia.SMConnector.Core.Connector
         {
             // A repeated subscribe keeps the existing record list; only a first subscribe resets
             // it.
-            if (!observers.Contains(observer)) // observer not known yet
+            lock (observers)
             {
-                observers.Add(observer); // subscribe to link
-                // The cast gives a null key for an observer that is not a Connection, and
-                // ConcurrentDictionary rejects null keys.
-                Records[observer as Connection] = new List<Record>(); // reset the recordlist
+                if (!observers.Contains(observer)) // observer not known yet
+                {
+                    observers.Add(observer); // subscribe to link
+                    // The cast gives a null key for an observer that is not a Connection, and
+                    // ConcurrentDictionary rejects null keys.
+                    Records[observer as Connection] = new List<Record>(); // reset the recordlist
+                }
             }
             return new Unsubscriber<Message>(observers, observer);
         }
@@ -255,8 +278,11 @@ namespace JalvaNia.SMConnector.Core.Connector
             {
                 // Disposing twice is harmless, since removal only happens while the observer is
                 // present.
-                if (observers.Contains(observer))
-                    observers.Remove(observer);
+                lock (observers)
+                {
+                    if (observers.Contains(observer))
+                        observers.Remove(observer);
+                }
             }
         }
     }

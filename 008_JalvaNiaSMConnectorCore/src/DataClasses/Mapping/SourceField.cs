@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Xml.Serialization;
@@ -213,14 +214,14 @@ namespace JalvaNia.SMConnector.Core.DataClasses.Mapping
                 var originalTime = innerText;
                 try
                 {
-                    var date = DateTime.Parse(innerText);
-                    // The parsed time is taken as UTC whatever its text says, so a local time
-                    // would be shifted wrongly.
+                    // A time with a UTC marker or offset is read as that instant; one without is
+                    // taken as UTC.
+                    var date = DateTime.Parse(innerText, null, DateTimeStyles.AdjustToUniversal);
                     date = DateTime.SpecifyKind(date, DateTimeKind.Utc);
-                    // If the zone cannot be loaded, innerText is left null by the out parameter,
-                    // and the transforms that follow then fail.
-                    if (TryConvertTimeZone(timeZone, date, out innerText))
+                    // If the zone cannot be loaded, innerText keeps the time as it was.
+                    if (TryConvertTimeZone(timeZone, date, out var convertedTime))
                     {
+                        innerText = convertedTime;
                         LogWrapper.Instance.Log.LogDebugMessage(
                             $"{(operationId != null ? operationId + " - " : string.Empty)}timezone conversion performed on sourcefield {this.name}; TimeZone: {this.TimeZone}; Original: {originalTime}; Result: {innerText}");
                     }

@@ -85,8 +85,8 @@ namespace JalvaNia.SMConnector.Core.DataClasses.Mapping
 
                 if (regex.IsMatch(value))
                 {
-                    LogWrapper.Instance.Log.LogDebugMessage(String.Format(
-                        $"{(operationId != null ? operationId + " - " : string.Empty)}transform match based on regex; Value: {value}; Regex: {regexPattern}; Result: {Target}"));
+                    LogWrapper.Instance.Log.LogDebugMessage(
+                        $"{(operationId != null ? operationId + " - " : string.Empty)}transform match based on regex; Value: {value}; Regex: {regexPattern}; Result: {Target}");
                     return this.Target;
                 }
             }
@@ -95,8 +95,8 @@ namespace JalvaNia.SMConnector.Core.DataClasses.Mapping
             // throws here.
             if (value.Equals(Original))
             {
-                LogWrapper.Instance.Log.LogDebugMessage(String.Format(
-                    $"{(operationId != null ? operationId + " - " : string.Empty)}transform match based on orignal; Value: {value}; Original: {Original}; Result: {Target}"));
+                LogWrapper.Instance.Log.LogDebugMessage(
+                    $"{(operationId != null ? operationId + " - " : string.Empty)}transform match based on orignal; Value: {value}; Original: {Original}; Result: {Target}");
                 return this.Target;
             }
 
