@@ -58,8 +58,8 @@ namespace JalvaNia.SMConnector
                 components.Dispose();
             }
 
-            // Links are disposed here as well as in ReloadConfig, so Link.Dispose may run twice on
-            // the same object.
+            // ReloadConfig disposes and clears the links of the previous configuration, so only
+            // the current ones are disposed here.
             if (disposing)
             {
                 performanceCollector?.Dispose();
@@ -132,7 +132,7 @@ namespace JalvaNia.SMConnector
             {
                 configurationBase = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 // Watches only the exe's own .config file; Changed can fire several times for one
-                // save, and each time triggers a full reload.
+                // save, and each time triggers a full reload, one at a time.
                 configurationWatcher = new FileSystemWatcher
                 {
                     Path = Path.GetDirectoryName(configurationBase.FilePath),
@@ -140,10 +140,13 @@ namespace JalvaNia.SMConnector
                     EnableRaisingEvents = true
                 };
                 configurationWatcher.Changed +=
-                    delegate { ReloadConfig(true); };
+                    delegate { lock (links) { ReloadConfig(true); } };
                 // The first load reuses configurationBase opened above; only reloads from the
                 // watcher reopen it.
-                ReloadConfig();
+                lock (links)
+                {
+                    ReloadConfig();
+                }
 
                 // The Release DWORD is logged raw with SERVICE_START; an empty string means it
                 // could not be read.
@@ -279,15 +282,15 @@ namespace JalvaNia.SMConnector
             catch (Exception exc)
             {
                 Log.LogEvent(@"CONFIG_EXCEPTION", exc);
-                // Stop does not return control to the caller's flow here; execution continues
-                // below with whatever configuration holds.
+                // The service stops, and no links are built from a configuration that failed.
                 Stop();
+                return;
             }
 
             Log.LogDebugMessage(@"Dispose all known links");
-            // Old links are disposed but not removed from the list, so the list keeps growing
-            // across reloads.
+            // Old links are disposed and removed, so the list holds only the new ones.
             links.ForEach(item => item.Dispose());
+            links.Clear();
 
             Log.LogDebugMessage(@"Create new links based on the new configuration");
             foreach (LinkConfiguration linkElement in configuration.Configuration)
@@ -342,7 +345,7 @@ namespace JalvaNia.SMConnector
 
         /// <summary>
         /// A failure in any connection disposes the whole link. On an unknown type the disposed
-        /// link is still added to the list.
+        /// link is left out of the list.
         /// </summary>
         private void CreateLink(LinkConfiguration linkElement)
         {
@@ -358,7 +361,7 @@ namespace JalvaNia.SMConnector
                     if (!TryCreateConnection(link, connectionElement))
                     {
                         link.Dispose();
-                        break;
+                        return;
                     }
                 }
                 links.Add(link);

@@ -82,15 +82,23 @@ namespace JalvaNia.SMConnector.Tests
             try
             {
                 var links = Links(service);
-                Assert.Equal(new[] { 1, 2 }, links.Select(l => l.Id));
+                Assert.Equal(new[] { 1 }, links.Select(l => l.Id));
                 var types = links[0].Records.Keys.Select(c => c.GetType()).ToList();
                 Assert.Equal(3, types.Count);
                 Assert.Contains(typeof(TopDeskConnection), types);
                 Assert.Contains(typeof(ScomConnection), types);
                 Assert.Contains(typeof(AzureMonitorConnection), types);
                 Assert.NotEmpty((System.Collections.IList)Field(links[0], "observers"));
-                Assert.Empty((System.Collections.IList)Field(links[1], "observers"));
                 Assert.Contains("CONFIG_UNKNOWN_CONNECTION_TYPE: Unknown connection type 'Nagios' for connection 'unknown-type-conn'", ServiceLog());
+
+                var first = links[0];
+                Reload(folder, null, service);
+                Assert.Equal(new[] { 1 }, Links(service).Select(l => l.Id));
+                Assert.Empty((System.Collections.IList)Field(first, "observers"));
+
+                var unreadable = Reload(Folder(), "<link id=\"3\"><connection id=\"x\" connectionType=\"TOPdesk\" pollingInterval=\"often\" /></link>");
+                Assert.Empty(Links(unreadable));
+                Assert.Contains("CONFIG_EXCEPTION", ServiceLog());
             }
             finally
             {
@@ -112,6 +120,7 @@ namespace JalvaNia.SMConnector.Tests
             // The watcher as OnStart sets it; its reload reopens the test's file as ReloadConfig(true)
             // reopens the exe's.
             var service = new Service();
+            var logged = ServiceLog().Length;
             var watcher = new FileSystemWatcher { Path = folder, Filter = "test.config", EnableRaisingEvents = true };
             watcher.Changed += delegate { Reload(folder, null, service); };
             typeof(Service).GetField("configurationWatcher", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, watcher);
@@ -130,7 +139,7 @@ namespace JalvaNia.SMConnector.Tests
                 Assert.Equal("s3cret", Field(Field(connections.OfType<TopDeskConnection>().Single(), "connectionHandler"), "topDeskPassword"));
                 var subscription = ((List<AzureSubscription>)Field(Field(connections.OfType<AzureMonitorConnection>().Single(), "connectionHandler"), "subscriptions")).Single();
                 Assert.Equal("New", subscription.FilterParameters["alertState"]);
-                Assert.DoesNotContain("CONFIG_EXCEPTION", ServiceLog());
+                Assert.DoesNotContain("CONFIG_EXCEPTION", ServiceLog().Substring(logged));
             }
             finally
             {
