@@ -30,7 +30,15 @@ namespace JalvaNia.SMConnector.Tests
         /// </summary>
         private static AzureMonitorConnectionHandler Handler(AzureServer azure, string secret, params string[] subscriptions)
         {
-            var apiHandler = new AzureMonitorAPIHandler("tenant", "client", secret, new AzureMonitorAPIEndpoint(azure.Url), new AzureMonitorAPIEndpoint(azure.Url));
+            return Handler(new AzureMonitorAPIEndpoint(azure.Url), azure, secret, subscriptions);
+        }
+
+        /// <summary>
+        /// The same chain with the alerts endpoint given, the token endpoint on the replacement.
+        /// </summary>
+        private static AzureMonitorConnectionHandler Handler(IAPIEndpoint apiEndpoint, AzureServer azure, string secret, params string[] subscriptions)
+        {
+            var apiHandler = new AzureMonitorAPIHandler("tenant", "client", secret, apiEndpoint, new AzureMonitorAPIEndpoint(azure.Url));
             return new AzureMonitorConnectionHandler(apiHandler,
                 subscriptions.Select(id => new AzureSubscription { Guid = id, FilterParameters = new Dictionary<string, string>(), IncludeContext = true }).ToList(),
                 new DateTimeProvider());
@@ -168,9 +176,7 @@ namespace JalvaNia.SMConnector.Tests
             using (var azure = new AzureServer("client", "secret"))
             {
                 var endpoint = new Endpoint(azure.Url);
-                var handler = new AzureMonitorConnectionHandler(new AzureMonitorAPIHandler("tenant", "client", "secret", endpoint, new AzureMonitorAPIEndpoint(azure.Url)),
-                    new List<AzureSubscription> { new AzureSubscription { Guid = SubscriptionA, FilterParameters = new Dictionary<string, string>(), IncludeContext = true } },
-                    new DateTimeProvider());
+                var handler = Handler(endpoint, azure, "secret", SubscriptionA);
                 Thread.Sleep(1100);
                 var id = azure.AddAlert(SubscriptionA, "vm-down", "Sev0");
                 Thread.Sleep(1100);
